@@ -18,7 +18,9 @@ namespace Sysavik.NetViewer.Plugins.UDP
     public override Scanner CreateScanner(string address, Login login, Dictionary<string, string> attributes, ScannerOptions options, ScanCompletedCallback callback, object userObject)
     {
       // The cast requires options created by this plugin's LoadOptions.
-      return new UdpScanner(address, login, (UdpOptions)options, callback, userObject);
+      UdpScanner scanner = new UdpScanner(address, login, (UdpOptions)options, callback, userObject);
+      scanner.Attributes = attributes;
+      return scanner;
     }
 
     public override IEnumerable<IPluginEditor> GetEditors()
