@@ -47,7 +47,6 @@ namespace Sysavik.NetViewer.Plugins.API
 
     public GeneralPluginEditor()
     {
-      edTimeoutSec.MinValue = 1;
       Content = edTimeoutSec;
     }
 
