@@ -11,7 +11,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
     }
 
     /// <summary>
-    /// Expects UdpOptions as created by UdpPlugin.LoadOptions. Both ports accept 0 to 32767, and a
+    /// Expects UdpOptions as created by UdpPlugin.LoadOptions. Both ports accept 0 to 65535, and a
     /// local port of 0 means an ephemeral one.
     /// </summary>
     public void Init(ScannerOptions options)
@@ -22,9 +22,9 @@ namespace Sysavik.NetViewer.Plugins.UDP
       edMessage.Text = opt.Message;
 
       edPort.MinValue = 0;
-      edPort.MaxValue = 32767;
+      edPort.MaxValue = 65535;
       edLocalPort.MinValue = 0;
-      edLocalPort.MaxValue = 32767;
+      edLocalPort.MaxValue = 65535;
     }
 
     public void Apply(ScannerOptions options)

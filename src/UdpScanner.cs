@@ -139,6 +139,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
 
     public override void Tick()
     {
+      UdpPacket timedOut = null;
       lock (locker)
       {
         if (packet != null)
@@ -149,12 +150,18 @@ namespace Sysavik.NetViewer.Plugins.UDP
             if (stopwatch.ElapsedMilliseconds > Options.TimeoutSec * 1000)
             {
               stopwatch = null;
-              packet.Cancel();
+              timedOut = packet;
               packet = null;
-              OnError(20, "");
             }
           }
         }
+      }
+      // Cancelled outside the lock: a shared socket's reply callback holds its own lock while it
+      // waits for this one.
+      if (timedOut != null)
+      {
+        timedOut.Cancel();
+        OnError(20, "");
       }
     }
   }

@@ -49,6 +49,10 @@ namespace Sysavik.NetViewer.Plugins.UDP.Tests
       public bool Succeeded;
       public int ErrorCode;
       public string Message;
+      /// <summary>
+      /// Ticked from a second thread while this check reports its result.
+      /// </summary>
+      public Check TickedWhileReporting;
 
       public Check(EndPoint target, Store store, Dictionary<string, string> attributes)
       {
@@ -63,6 +67,13 @@ namespace Sysavik.NetViewer.Plugins.UDP.Tests
         Succeeded = succeeded;
         ErrorCode = errorCode;
         Message = message;
+        if (TickedWhileReporting != null)
+        {
+          Thread tick = new Thread(TickedWhileReporting.Scanner.Tick);
+          tick.IsBackground = true;
+          tick.Start();
+          tick.Join(500);
+        }
         Done.Set();
       }
     }
@@ -167,6 +178,20 @@ namespace Sysavik.NetViewer.Plugins.UDP.Tests
         responder1.SendTo(new byte[1], from1);
         Assert.True(check3.Done.WaitOne(3000));
         Assert.True(check3.Succeeded);
+
+        // One reply completes both checks; the first one's report ticks the other past its limit
+        // while the reply still holds the shared socket, and neither may deadlock.
+        store.Values["TimeoutSec"] = 0;
+        Check check4 = new Check(responder1.LocalEndPoint, store, null);
+        Check check5 = new Check(responder1.LocalEndPoint, store, null);
+        check4.TickedWhileReporting = check5;
+        check5.TickedWhileReporting = check4;
+        Receive(responder1, out from1);
+        Receive(responder1, out from1);
+        Thread.Sleep(50);
+        responder1.SendTo(new byte[1], from1);
+        Assert.True(check4.Done.WaitOne(3000) && check5.Done.WaitOne(3000));
+        Assert.NotEqual(check4.Succeeded, check5.Succeeded);
       }
     }
 
