@@ -68,7 +68,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
     {
       private readonly UdpClientServer owner;
       private readonly IPAddress ip;
-      private readonly int reportPort;
+      private readonly int remotePort;
       private readonly UdpCallbackDelegate callback;
       private readonly byte[] recvBuffer = new byte[4096];
 
@@ -76,14 +76,14 @@ namespace Sysavik.NetViewer.Plugins.UDP
       {
         this.owner = owner;
         this.ip = ip;
-        this.reportPort = remotePort;
+        this.remotePort = remotePort;
         this.callback = callback;
       }
 
       public void Send(byte[] sendBuffer)
       {
-        EndPoint endPoint = new IPEndPoint(ip, reportPort);
-        IPEndPoint remoteEP = new IPEndPoint(ip, reportPort);
+        EndPoint endPoint = new IPEndPoint(ip, remotePort);
+        IPEndPoint remoteEP = new IPEndPoint(ip, remotePort);
 
         Socket s = owner.socket;
 
@@ -131,7 +131,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
           {
             // Only the address family matters here; EndReceiveFrom replaces it with the actual
             // sender.
-            EndPoint remoteEP = new IPEndPoint(ip, reportPort);
+            EndPoint remoteEP = new IPEndPoint(ip, remotePort);
             int len = owner.socket.EndReceiveFrom(res, ref remoteEP);
             IPEndPoint sender = (IPEndPoint)remoteEP;
             int port = sender.Port;
@@ -154,7 +154,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
             // and this packet keeps waiting.
             if (!found)
             {
-              remoteEP = new IPEndPoint(ip, reportPort);
+              remoteEP = new IPEndPoint(ip, remotePort);
               owner.socket.BeginReceiveFrom(recvBuffer, 0, recvBuffer.Length, SocketFlags.None, ref remoteEP, RecvCallback, null);
             }
           }
