@@ -145,7 +145,7 @@ namespace Sysavik.NetViewer.Plugins.UDP
               if (Equals(sender.Address, p.ip))
               {
                 p.Cancel();
-                p.callback.Invoke(recvBuffer, len, port, null);
+                p.callback(recvBuffer, len, port, null);
                 found = true;
               }
             }
