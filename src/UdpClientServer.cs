@@ -8,8 +8,7 @@ using System.Net.Sockets;
 namespace Sysavik.NetViewer.Plugins.UDP
 {
   /// <summary>
-  /// Requests with a fixed local port share one socket bound to that port, so they all reuse a
-  /// single bound socket.
+  /// Requests with the same fixed local port share one socket bound to that port.
   /// </summary>
   public class UdpClientServer
   {
